@@ -278,6 +278,8 @@ namespace PdfToTxt
         }
     }
 
+    internal enum JobState { Wait, Running, Done, Failed, Stopped }
+
     /// <summary>한 파일의 처리 상태.</summary>
     internal class Job
     {

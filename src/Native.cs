@@ -194,4 +194,18 @@ namespace PdfToTxt
             ExtractSec = (DateTime.Now - t0).TotalSeconds;
         }
     }
+
+    // pdfium 구조체 (fpdfview.h, fpdf_save.h 와 같은 배치)
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FS_RECTF { public float left, top, right, bottom; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FS_QUADPOINTSF { public float x1, y1, x2, y2, x3, y3, x4, y4; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FPDF_FILEWRITE
+    {
+        public int version;
+        public IntPtr WriteBlock;   // int (*)(FPDF_FILEWRITE* pThis, const void* data, unsigned long size)
+    }
 }

@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace PdfToTxt
 {
+    enum JoinKind { Join, Space }
+
     /// <summary>
     /// Result of Decide: join or space, whether the choice was a judgement call, and the rule that
     /// chose it.
