@@ -186,8 +186,8 @@ namespace PdfToTxt
             btnReport = Ui.OutlineButton("오류 신고", 88); btnReport.Click += delegate { OpenReport(); };
             tip.SetToolTip(btnReport, "문제가 있으면 알려 주세요 (파일 첨부 가능)");
             menuState = new Label { AutoSize = true, Anchor = AnchorStyles.Right, Margin = new Padding(3, 0, 6, 0), Text = "우클릭" };
-            btnReg = RBtn("등록", 64); btnReg.Click += delegate { DoRegister(true); };
-            btnUnreg = Btn("해제", 64); btnUnreg.Click += delegate { DoRegister(false); };
+            btnReg = RBtn("등록", 64); btnReg.Click += delegate { if (AppInfo.Store) DoStoreMenu(true); else DoRegister(true); };
+            btnUnreg = Btn("해제", 64); btnUnreg.Click += delegate { if (AppInfo.Store) DoStoreMenu(false); else DoRegister(false); };
             startState = new Label { AutoSize = true, Anchor = AnchorStyles.Right, Margin = new Padding(3, 6, 6, 0), Text = "시작 메뉴" };
             btnStart = RBtn("등록", 64); btnStart.Click += delegate { DoStartMenu(true); };
             btnStartUn = Btn("해제", 64); btnStartUn.Click += delegate { DoStartMenu(false); };
@@ -738,7 +738,7 @@ namespace PdfToTxt
         // ---- 탐색기 우클릭 메뉴
         private void RefreshMenuState()
         {
-            bool on = ShellMenu.IsRegistered;
+            bool on = AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered;
             btnReg.Look = on ? ButtonLook.Check : ButtonLook.Normal;
             tip.SetToolTip(btnReg, (on ? "등록되어 있습니다. " : "") + "탐색기에서 PDF를 우클릭하면 [Orbit TXT 변환]이 나옵니다");
             // Unregistering is offered only when an entry exists and no run is active.
@@ -1032,6 +1032,7 @@ namespace PdfToTxt
         {
             base.OnShown(e);
             FitColumns();
+            if (AppInfo.Store) StoreMenu.FirstRun(this);   // 설치 뒤 한 번만 알림
             // 글자 인식기를 미리 올려 첫 추출의 기다림을 줄임
             if (settings.Ocr != OcrMode.None) Ocr.WarmUp();
 

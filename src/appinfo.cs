@@ -34,6 +34,8 @@ namespace PdfToTxt
         /// back to VersionUrl, so an empty value still wins.
         /// </summary>
         public static string UpdateUrl => Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl;
+        /// <summary>Setting IZ_REPORT_URL replaces the report address, in the same way.</summary>
+        public static string ReportUrl => Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportUrlDefault;
 
         public static string ExePath => Assembly.GetExecutingAssembly().Location;
 
