@@ -67,13 +67,13 @@ namespace PdfToTxt.Tests
         public readonly List<string> Ops = new List<string>();
         public readonly List<Bitmap> Images = new List<Bitmap>();
 
-        /// <summary>(x, y)는 PDF 좌표(왼쪽 아래가 0). 한글이 있으면 Type0 글꼴로 쓴다. extra는 Tj 앞에 넣을 연산(예: "1 1 1 rg").</summary>
+        /// <summary>(x, y)는 PDF 좌표(왼쪽 아래가 0). 라틴 글자는 Courier, 한글이 있으면 Type0 글꼴로 쓴다. extra는 Tj 앞에 넣을 연산(예: "1 1 1 rg").</summary>
         public PdfPage Text(double x, double y, double size, string s, string extra = "")
         {
             bool wide = s.Any(c => c > 126);
             string str = wide ? "<" + string.Concat(s.Select(c => ((int)c).ToString("X4"))) + ">"
                 : "(" + s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ")";
-            Ops.Add(string.Format("BT {0} /{1} {2} Tf {3} {4} Td {5} Tj ET", extra, wide ? "F2" : "F1", size, x, y, str));
+            Ops.Add(string.Format("q BT {0} /{1} {2} Tf {3} {4} Td {5} Tj ET Q", extra, wide ? "F2" : "F1", size, x, y, str));
             return this;
         }
 
@@ -114,7 +114,7 @@ namespace PdfToTxt.Tests
             }
             Add("<< /Type /Catalog /Pages 2 0 R >>");
             Add("");                                    // 2: Pages, 나중에 채움
-            int f1 = Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+            int f1 = Add("<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>");
             var used = new SortedSet<int>(pages.SelectMany(p => p.Ops).Where(o => o.Contains("/F2"))
                 .SelectMany(o => { var h = o.Substring(o.IndexOf('<') + 1); h = h.Substring(0, h.IndexOf('>'));
                     return Enumerable.Range(0, h.Length / 4).Select(i => Convert.ToInt32(h.Substring(i * 4, 4), 16)); }));
