@@ -376,7 +376,9 @@ namespace PdfToTxt
                 Text = title, Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(10, 4, 10, 6), Margin = new Padding(0, 0, 0, 8)
             };
-            var inner = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
+            // Docked to the top, not filling: under Mono an auto-sized group grows without end
+            // around a child that fills it, and the file list loses all its height.
+            var inner = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
             g.Controls.Add(inner);
             return g;
         }

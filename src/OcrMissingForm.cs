@@ -61,7 +61,7 @@ namespace PdfToTxt
             note.MaximumSize = new Size(460, 0);
             note.Margin = new Padding(0, 0, 0, 12);
             note.ForeColor = AppInfo.Dim;
-            note.Text = "그대로 계속하면 글자가 들어 있는 쪽은 뽑히지만, 스캔한 쪽의 한국어는 빠지거나 깨져 나옵니다.";
+            note.Text = "그대로 계속하면 글자가 들어 있는 쪽은 뽑히지만,\n스캔한 쪽의 한국어는 빠지거나 깨져 나옵니다.";
             root.Controls.Add(note, 0, 3);
 
             var buttons = new FlowLayoutPanel();

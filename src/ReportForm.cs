@@ -54,7 +54,8 @@ namespace PdfToTxt
 
             root.Controls.Add(Caption("첨부 파일 (문제가 난 PDF 등)"));
             var fileRow = new FlowLayoutPanel();
-            fileRow.AutoSize = true;
+            // A fixed size: Mono's preferred width for this row came out wider than its parts.
+            fileRow.Size = new Size(540, 70);
             fileRow.WrapContents = false;
             fileRow.Margin = new Padding(0, 0, 0, 10);
             files = new ListBox();
@@ -130,6 +131,7 @@ namespace PdfToTxt
         {
             var l = new Label();
             l.AutoSize = true;
+            l.MaximumSize = new Size(540, 0);
             l.Margin = new Padding(0, 0, 0, 4);
             l.Text = text;
             return l;

@@ -140,6 +140,33 @@ namespace PdfToTxt.Tests
         }
 
         [Fact]
+        public void AskAnswerDecidesAnAmbiguousJoinInACharWrappedText()
+        {
+            string dir = Run.NewDir();
+            string[] lines = { "오늘 아침에 우리는 학", "교에 가서 친구를 만났다. 그 사람", "이 밥을 먹었다. 우리는 공부를 열심", "히 했다. 끝." };
+            var page = new PdfPage();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                // 글자 단위로 잘린 줄: 앞 세 줄은 너비를 210pt 에 맞춘다 (한글 12pt, 빈칸·마침표 6pt)
+                double w = lines[i].Sum(c => c == ' ' || c == '.' ? 6 : 12);
+                page.Text(72, 700 - 16 * i, 12, lines[i], i < 3 ? ((210 - w) / lines[i].Length).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " Tc" : "");
+            }
+            string pdf = PdfMaker.Write(Path.Combine(dir, "k.pdf"), page);
+            string joined = "오늘 아침에 우리는 학교에 가서 친구를 만났다. 그 사람{0}이 밥을 먹었다. 우리는 공부를 열심히 했다. 끝.\r\n";
+
+            string log = Run.Test(dir, "join=1", "ask=join", pdf);
+            string ok = Run.Line(log, "OK");
+            Assert.True(ok != null && Run.Field(ok, "charwrap") == "True" && Run.Field(ok, "asked") == "1", log);
+            Assert.Equal(string.Format(joined, ""), Txt(Path.Combine(dir, "k.txt")));
+            string ask = Run.Line(log, "ASK");
+            Assert.StartsWith("ASK\tk.pdf\tpage=1\tdefault=", ask);
+            Assert.Contains("사람 | 이 밥을", ask);
+
+            Run.Test(dir, "join=1", "ask=space", pdf);
+            Assert.Equal(string.Format(joined, " "), Txt(Path.Combine(dir, "k (2).txt")));
+        }
+
+        [Fact]
         public void ScannedPageIsReadByOcrAndMarked()
         {
             string dir = Run.NewDir();
