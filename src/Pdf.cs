@@ -75,7 +75,7 @@ namespace PdfToTxt
 
         /// <summary>
         /// 글자 순서(pdfium 읽기 순서)대로 글줄을 만든다. 줄바꿈(\r\n)이나 다른 줄 높이로 넘어가면 새 줄.
-        /// hideJunk면 안 보이는 글자(투명 모드, 흰 글자, 아주 작은 글자)를 빼고 Hidden 에 센다.
+        /// hideJunk면 안 보이는 글자(흰 글자, 아주 작은 글자)를 빼고 Hidden 에 센다.
         /// </summary>
         public PageLines Lines(int i, bool hideJunk)
         {
@@ -131,12 +131,11 @@ namespace PdfToTxt
             return pl;
         }
 
-        // 흰 채움, 투명 그리기 모드(3), 아주 작은 글자(높이 2pt 미만)는 읽는 사람에게 안 보인다.
+        // 흰 채움, 아주 작은 글자(높이 2pt 미만)는 읽는 사람에게 안 보인다.
+        // 투명 그리기 모드(3)는 빼지 않는다: 검색되는 스캔에서는 그림 위에 깔린 그 쪽의 글이다.
         static bool Hidden(IntPtr tp, int c, Ch ch)
         {
             if (ch.Size > 0 && ch.Size < 2) return true;
-            IntPtr obj = Native.FPDFText_GetTextObject(tp, c);
-            if (obj != IntPtr.Zero && Native.FPDFTextObj_GetTextRenderMode(obj) == 3) return true;
             uint r, g, b, a;
             return Native.FPDFText_GetFillColor(tp, c, out r, out g, out b, out a) != 0 && r >= 240 && g >= 240 && b >= 240;
         }

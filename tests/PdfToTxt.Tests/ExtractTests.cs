@@ -98,15 +98,19 @@ namespace PdfToTxt.Tests
                 .Text(72, 700, 12, "Visible words")
                 .Text(72, 680, 12, "white secret", "1 1 1 rg")
                 .Text(72, 660, 12, hex)
-                .Text(72, 640, 12, "More visible words"));
+                .Text(72, 640, 12, "More visible words"),
+                // 검색되는 스캔: 그림 위에 투명 모드(3 Tr)로 깔린 글
+                new PdfPage().Picture(PdfPage.TextImage("Scanned layer", 400, 100, 40), 72, 500, 400, 100)
+                    .Text(72, 540, 12, "Scanned layer", "3 Tr"));
             string log = Run.Test(dir, "hide=1", "join=0", "blank=0", pdf);
             string ok = Run.Line(log, "OK");
-            Assert.Equal("Visible words\r\nMore visible words\r\n", Txt(Path.Combine(dir, "h.txt")));
+            Assert.Equal("Visible words\r\nMore visible words\r\n\r\nScanned layer\r\n", Txt(Path.Combine(dir, "h.txt")));
+            Assert.Equal("0", Run.Field(ok, "ocr"));
             Assert.NotEqual("0", Run.Field(ok, "hidden"));
             Assert.Equal("1", Run.Field(ok, "hex"));
 
             log = Run.Test(dir, "hide=0", "join=0", "blank=0", pdf);
-            Assert.Equal("Visible words\r\nwhite secret\r\n" + hex + "\r\nMore visible words\r\n", Txt(Path.Combine(dir, "h (2).txt")));
+            Assert.Equal("Visible words\r\nwhite secret\r\n" + hex + "\r\nMore visible words\r\n\r\nScanned layer\r\n", Txt(Path.Combine(dir, "h (2).txt")));
         }
 
         [Fact]
