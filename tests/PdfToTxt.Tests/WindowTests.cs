@@ -43,8 +43,10 @@ namespace PdfToTxt.Tests
             string dir = Run.NewDir();
             string data = Path.Combine(dir, "data", "TalleTo", "pdftotxt");
             Directory.CreateDirectory(data);
-            File.WriteAllText(Path.Combine(data, "settings.ini"), "Separator=True\r\nOpenNotepad=False\r\n");
-            string a = PdfMaker.Write(Path.Combine(dir, "a.pdf"), new PdfPage().Text(72, 700, 12, "First file"));
+            // 범위·지정 폴더·합치기는 창의 선택: 우클릭 실행은 쪽 전체를 PDF 옆에 따로 쓰고, 저장된 값은 그대로 둔다.
+            string ini = "Separator=True\r\nOpenNotepad=False\r\nPages=Range\r\nRange=2\r\nSaveTo=Fixed\r\nFixedDir=" + Path.Combine(dir, "out") + "\r\nMerge=True\r\n";
+            File.WriteAllText(Path.Combine(data, "settings.ini"), ini);
+            string a = PdfMaker.Write(Path.Combine(dir, "a.pdf"), new PdfPage().Text(72, 700, 12, "First file"), new PdfPage().Text(72, 700, 12, "Its page two"));
             string b = PdfMaker.Write(Path.Combine(dir, "b.pdf"), new PdfPage().Text(72, 700, 12, "Second file"));
             string ta = Path.Combine(dir, "a.txt"), tb = Path.Combine(dir, "b.txt");
             using (var p = Run.Start(dir, null, "--rc", a, b))
@@ -52,8 +54,9 @@ namespace PdfToTxt.Tests
                 try { Assert.True(WaitFor(() => File.Exists(ta) && File.Exists(tb), 90), "no .txt"); }
                 finally { if (!p.HasExited) p.Kill(); }
             }
-            Assert.Equal("--- 1쪽 ---\r\nFirst file\r\n", File.ReadAllText(ta, Encoding.UTF8));
+            Assert.Equal("--- 1쪽 ---\r\nFirst file\r\n\r\n--- 2쪽 ---\r\nIts page two\r\n", File.ReadAllText(ta, Encoding.UTF8));
             Assert.Equal("--- 1쪽 ---\r\nSecond file\r\n", File.ReadAllText(tb, Encoding.UTF8));
+            Assert.Equal(ini, File.ReadAllText(Path.Combine(data, "settings.ini")));
         }
     }
 }
