@@ -9,7 +9,7 @@ using System.Text;
 
 namespace PdfToTxt.Tests
 {
-    /// <summary>빌드한 PdfToTxt.exe를 사용자가 하듯 mono로 돌린다. 자료 폴더는 시험마다 따로.</summary>
+    /// <summary>빌드한 PdfToTxt.exe를 사용자가 하듯 mono로 돌린다. 자료 폴더와 HOME(Mono의 레지스트리)은 시험마다 따로.</summary>
     static class Run
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
@@ -27,7 +27,7 @@ namespace PdfToTxt.Tests
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "data");
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
+            psi.EnvironmentVariables["HOME"] = dir;
             psi.EnvironmentVariables["IZ_UPDATE_URL"] = "http://127.0.0.1:9/version.json";
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             var p = Process.Start(psi);
