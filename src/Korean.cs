@@ -150,7 +150,7 @@ namespace PdfToTxt
             HashSet<string> e = new HashSet<string>();
             // Pre-final markers never stand alone as endings. They enter the set only when glued
             // to a final ending below.
-            List<string> fin = EndBase.Where(x => x != "었" && x != "았" && x != "었었" && x != "았었" && x != "ㅆ").ToList();
+            List<string> fin = EndBase.Where(x => x != "었" && x != "았" && x != "었었" && x != "았었" && x != "ㅆ" && x != "셨" && x != "으셨").ToList();
             foreach (string x in fin) e.Add(x);
             foreach (string pf in PreFinal)
                 foreach (string x in fin)

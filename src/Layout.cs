@@ -99,7 +99,7 @@ namespace PdfToTxt
             return gap / h > st.Base * 1.45 && gap - st.Base * h > 0.5 * h;
         }
         static readonly Regex ListStart = new Regex(
-            @"^([-–•·○●▪■□◆◇※*▶►]|\d{1,3}[.)]|\(\d{1,3}\)|[①-⑳]|[가-하][.)]|[a-zA-Z][.)])\s+\S",
+            @"^([-–•·○●▪■□◆◇※*▶►]|\d{1,3}[.)]|\(\d{1,3}\)|[①-⑳]|[가나다라마바사아자차카타파하][.)]|[a-zA-Z][.)])\s+\S",
             RegexOptions.Compiled);
         static bool IsWrapped(TLine a, TLine b, Stats st)
         {

@@ -84,7 +84,8 @@ namespace PdfToTxt
             {
                 IntPtr page = Native.FPDF_LoadPage(doc, i);
                 if (page == IntPtr.Zero) return pl;
-                double ph = Native.FPDF_GetPageHeightF(page);
+                // 글자 상자는 쪽 좌표로 오므로, 돌린 쪽(/Rotate)도 화면에 보이는 대로 놓이게 0.1pt 단위 화면 좌표로 바꾼다
+                int sw = (int)(Native.FPDF_GetPageWidthF(page) * 10), sh = (int)(Native.FPDF_GetPageHeightF(page) * 10);
                 IntPtr tp = Native.FPDFText_LoadPage(page);
                 if (tp != IntPtr.Zero)
                 {
@@ -108,7 +109,10 @@ namespace PdfToTxt
                         }
                         FS_RECTF r;
                         Native.FPDFText_GetLooseCharBox(tp, c, out r);
-                        var ch = new Ch { L = r.left, R = r.right, T = ph - r.top, B = ph - r.bottom };
+                        int x1, y1, x2, y2;
+                        Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, r.left, r.top, out x1, out y1);
+                        Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, r.right, r.bottom, out x2, out y2);
+                        var ch = new Ch { L = Math.Min(x1, x2) / 10.0, R = Math.Max(x1, x2) / 10.0, T = Math.Min(y1, y2) / 10.0, B = Math.Max(y1, y2) / 10.0 };
                         ch.Size = ch.B - ch.T;     // 글꼴 높이(행렬로 키운 크기까지 든 상자 높이)
                         if (hideJunk && !gen && Hidden(tp, c, ch)) { pl.Hidden++; skipped = true; continue; }
                         // 다른 줄 높이로 뛰면(가운데가 지금 줄 밖) 새 줄

@@ -272,9 +272,8 @@ namespace PdfToTxt
                     case "body": reportBody = v; break;
                     case "mail": reportMail = v; break;
                     case "attach": attach.Add(v); break;
-                    // Unknown keys fall through here, and only their value is kept as a file:
-                    // "foo=bar.pdf" becomes "bar.pdf".
-                    default: argv.Add(v); break;
+                    // Anything else is a file, kept whole, so a path such as "a=b.pdf" stays as it is.
+                    default: argv.Add(a); break;
                 }
             }
 
@@ -327,11 +326,11 @@ namespace PdfToTxt
                 if (!r.Ok) { fail++; errs.Add(Path.GetFileName(f) + ": " + r.Error); }
             }
 
-            // 하나로 모은 저장
+            // 하나로 모은 저장 — 쓰지 못하면 실패 하나로 센다
             if (s.Merge && merged.Count > 0)
             {
-                string mf = Extractor.SaveMerged(merged, s);
-                sb.AppendLine("MERGED\t" + mf);
+                try { sb.AppendLine("MERGED\t" + Extractor.SaveMerged(merged, s)); }
+                catch (Exception ex) { sb.AppendLine("MERGED FAIL\t" + Extractor.ErrorText(ex)); fail++; }
             }
 
             if (reportUrl != null)

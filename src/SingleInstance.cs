@@ -23,8 +23,11 @@ namespace PdfToTxt
         /// <summary>true 면 이 프로세스가 첫 창,  false 면 이미 떠 있는 창에 보내고 끝낸다.</summary>
         public static bool TryBecomePrimary()
         {
-            // Kept in a static field so ownership lasts as long as the process.
+            // Kept in a static field so ownership lasts as long as the process. A handle that did not
+            // get ownership is closed, or it would keep the mutex alive after the first window is
+            // gone and no later try could take over.
             mutex = new Mutex(true, @"Local\" + Id, out bool first);
+            if (!first) mutex.Dispose();
             return first;
         }
 

@@ -141,10 +141,11 @@ namespace PdfToTxt
             {
                 // Digits on both sides join, so numbers split across lines are rebuilt.
                 if (char.IsDigit(d)) return new JoinDecision(JoinKind.Join, "숫자 이어짐");
-                // 다음 줄이 단위로 시작하고, 그 뒤가 한글이 아니거나 첫 낱말이 사전에 없으면 붙인다.
+                // 다음 줄이 단위로 시작하고, 그 뒤가 글자가 아니거나 한글이어도 첫 낱말이 사전에 없으면 붙인다.
+                // (m 으로 시작하는 many 같은 영어 낱말은 단위가 아니다)
                 foreach (var u in Units)
-                    if (b.StartsWith(u) && (b.Length == u.Length || !Korean.IsSyllable(b[u.Length])
-                        || (b.Length > u.Length && !Korean.Valid(FirstToken(b, out _)))))
+                    if (b.StartsWith(u) && (b.Length == u.Length || !char.IsLetter(b[u.Length])
+                        || (Korean.IsSyllable(b[u.Length]) && !Korean.Valid(FirstToken(b, out _)))))
                         return new JoinDecision(JoinKind.Join, "숫자+단위");
             }
 

@@ -17,7 +17,7 @@ namespace PdfToTxt
 
         public const string HomeUrl       = "https://apps.example";
         public const string VersionUrl    = "https://apps.example/pdftotxt/version.json";
-        public const string VersionUrlFallback = "https://apps.example/pdftojpg/version.json";
+        public const string VersionUrlFallback = "https://apps.example/pdftotxt/version.json";
         public const string ReportUrlDefault = "https://contact.example/report";
         public const string PageUrl       = "https://apps.example/apps/pdftotxt/";
         public const string HowtoUrl      = "https://apps.example/apps/pdftotxt/#howto";

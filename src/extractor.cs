@@ -60,6 +60,7 @@ namespace PdfToTxt
         {
             if (ex is InvalidDataException) return ex.Message; // 암호/손상 등 PDF가 한 설명
             if (ex is UnauthorizedAccessException) return "접근 권한 없음(저장할 폴더를 바꿔 보세요)";
+            if (ex is FileNotFoundException || ex is DirectoryNotFoundException) return "없는 파일";
             if (ex is OutOfMemoryException) return "메모리 부족";
             if (ex is IOException) return "저장 실패: " + ex.Message;
             return ex.Message;
@@ -136,7 +137,9 @@ namespace PdfToTxt
                     {
                         Blank = s.Blank, Join = s.JoinLines,
                         CrossPage = !s.Separator, // 쪽마다 머리가 붙으면 쪽을 넘겨 잇지 않는다
-                        Ask = s.JoinLines && s.AskAmbiguous ? ask : null,
+                        // Layout은 고른 쪽 가운데 몇째인지(1부터)를 넘기므로 PDF의 쪽 번호로 바꿔 묻는다
+                        Ask = s.JoinLines && s.AskAmbiguous && ask != null
+                            ? (Func<AskItem, bool?>)(it => { it.Page = pages[it.Page - 1]; return ask(it); }) : null,
                         File = path
                     });
                     r.Blanks = lay.Blanks; r.Joins = lay.Joins; r.Asked = lay.Asked;

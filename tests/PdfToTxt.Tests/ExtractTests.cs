@@ -17,18 +17,20 @@ namespace PdfToTxt.Tests
             string dir = Run.NewDir(), fixedDir = Path.Combine(dir, "out");
             string pdf = PdfMaker.Write(Path.Combine(dir, "a.pdf"),
                 new PdfPage().Text(72, 700, 14, "Hello PDF world").Text(72, 670, 14, "안녕하세요 세계"),
-                new PdfPage().Text(72, 700, 14, "Second page here"));
+                new PdfPage().Text(72, 700, 14, "Second page here"),
+                // 옆으로 돌린 쪽(/Rotate 90): 글은 쪽 좌표에서 위로 써서 화면에서는 바로 읽힌다
+                new PdfPage { Rotate = 90 }.Text(0, 0, 14, "Turned page text", "0 1 -1 0 300 100 Tm"));
 
             string log = Run.Test(dir, null, out int code, "join=0", pdf);
             string ok = Run.Line(log, "OK");
             Assert.True(code == 0 && ok != null, log);
-            Assert.Equal("2", Run.Field(ok, "pages"));
+            Assert.Equal("3", Run.Field(ok, "pages"));
             string out1 = Path.Combine(dir, "a.txt");
             Assert.Equal(out1, Run.Field(ok, "out"));
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(out1).Take(3));
             string body = Txt(out1);
             Assert.Contains("Hello PDF world\r\n안녕하세요 세계", body);
-            Assert.Contains("Second page here", body);
+            Assert.Contains("Second page here\r\n\r\nTurned page text\r\n", body);
 
             Run.Test(dir, "join=0", "save=fixed:" + fixedDir, pdf);
             log = Run.Test(dir, "join=0", "save=fixed:" + fixedDir, pdf);
@@ -63,6 +65,10 @@ namespace PdfToTxt.Tests
             Assert.Equal("MERGED\t" + merged, Run.Line(log, "MERGED"));
             Assert.Equal("===== first.pdf =====\r\nAlpha text\r\n\r\n===== second.pdf =====\r\nBeta text\r\n", Txt(merged));
             Assert.False(File.Exists(Path.Combine(dir, "first.txt")));
+
+            // 합친 파일을 쓸 수 없는 폴더: 멈추지 않고 실패로 센다
+            log = Run.Test(dir, null, out int code, "merge=1", "save=fixed:" + Path.Combine(a, "out"), a, b);
+            Assert.True(code == 1 && Run.Line(log, "MERGED FAIL") != null, log);
         }
 
         [Fact]
@@ -70,19 +76,21 @@ namespace PdfToTxt.Tests
         {
             string dir = Run.NewDir();
             var pic = PdfPage.TextImage("Scanned", 400, 100, 40);
-            string text = PdfMaker.Write(Path.Combine(dir, "text.pdf"), new PdfPage().Text(72, 700, 12, "Plain text page"));
+            string text = PdfMaker.Write(Path.Combine(dir, "text=1.pdf"), new PdfPage().Text(72, 700, 12, "Plain text page"));
             string scan = PdfMaker.Write(Path.Combine(dir, "scan.pdf"), new PdfPage().Picture(pic, 72, 500, 400, 100));
             string mixed = PdfMaker.Write(Path.Combine(dir, "mixed.pdf"),
                 new PdfPage().Text(72, 700, 12, "Plain text page"), new PdfPage().Picture(pic, 72, 500, 400, 100));
             string junk = Path.Combine(dir, "junk.pdf");
             File.WriteAllText(junk, "this is not a pdf at all");
 
-            string log = Run.Test(dir, "inspect", text, scan, mixed, junk);
+            string gone = Path.Combine(dir, "gone.pdf");
+            string log = Run.Test(dir, "inspect", text, scan, mixed, junk, gone);
             Assert.Equal("KIND\t" + text + "\tpages=1\tscan=0\tkind=글자 있음\terr=", Run.Line(log, "KIND\t" + text));
             Assert.Equal("KIND\t" + scan + "\tpages=1\tscan=1\tkind=스캔 → 글자 인식\terr=", Run.Line(log, "KIND\t" + scan));
             Assert.Equal("KIND\t" + mixed + "\tpages=2\tscan=1\tkind=섞임 (스캔 1쪽)\terr=", Run.Line(log, "KIND\t" + mixed));
             string err = Run.Field(Run.Line(log, "KIND\t" + junk), "err");
             Assert.False(string.IsNullOrEmpty(err));
+            Assert.Equal("없는 파일", Run.Field(Run.Line(log, "KIND\t" + gone), "err"));
 
             log = Run.Test(dir, null, out int code, junk);
             Assert.Equal(err, Run.Field(Run.Line(log, "FAIL"), "err"));
@@ -149,24 +157,25 @@ namespace PdfToTxt.Tests
             string dir = Run.NewDir();
             string[] lines = { "오늘 아침에 우리는 학", "교에 가서 친구를 만났다. 그 사람", "이 밥을 먹었다. 우리는 공부를 열심", "히 했다. 끝." };
             var page = new PdfPage();
+            var cover = new PdfPage().Text(72, 700, 12, "Cover");
             for (int i = 0; i < lines.Length; i++)
             {
                 // 글자 단위로 잘린 줄: 앞 세 줄은 너비를 210pt 에 맞춘다 (한글 12pt, 빈칸·마침표 6pt)
                 double w = lines[i].Sum(c => c == ' ' || c == '.' ? 6 : 12);
                 page.Text(72, 700 - 16 * i, 12, lines[i], i < 3 ? ((210 - w) / lines[i].Length).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " Tc" : "");
             }
-            string pdf = PdfMaker.Write(Path.Combine(dir, "k.pdf"), page);
+            string pdf = PdfMaker.Write(Path.Combine(dir, "k.pdf"), cover, page);
             string joined = "오늘 아침에 우리는 학교에 가서 친구를 만났다. 그 사람{0}이 밥을 먹었다. 우리는 공부를 열심히 했다. 끝.\r\n";
 
-            string log = Run.Test(dir, "join=1", "ask=join", pdf);
+            string log = Run.Test(dir, "join=1", "ask=join", "pages=range:2", pdf);
             string ok = Run.Line(log, "OK");
             Assert.True(ok != null && Run.Field(ok, "charwrap") == "True" && Run.Field(ok, "asked") == "1", log);
             Assert.Equal(string.Format(joined, ""), Txt(Path.Combine(dir, "k.txt")));
             string ask = Run.Line(log, "ASK");
-            Assert.StartsWith("ASK\tk.pdf\tpage=1\tdefault=", ask);
+            Assert.StartsWith("ASK\tk.pdf\tpage=2\tdefault=", ask);
             Assert.Contains("사람 | 이 밥을", ask);
 
-            Run.Test(dir, "join=1", "ask=space", pdf);
+            Run.Test(dir, "join=1", "ask=space", "pages=range:2", pdf);
             Assert.Equal(string.Format(joined, " "), Txt(Path.Combine(dir, "k (2).txt")));
         }
 

@@ -101,6 +101,11 @@ namespace PdfToTxt.Tests
 
             var plain = Layout.Build(new[] { page }, new Layout.Options { Blank = false, Join = false });
             Assert.Equal(string.Join("\r\n", page.Lines.Select(l => l.Text)), plain.Pages[0]);
+
+            // "요." 로 시작하는 줄은 목록 항목(가. 나. …)이 아니다
+            var ko = new PageLines();
+            ko.Lines.AddRange(new[] { L(100, 50, 500, "우리는 학교에 가서 친구를 만났어"), L(114, 50, 300, "요. 그리고 집에 왔다.") });
+            Assert.DoesNotContain("\r\n", Layout.Build(new[] { ko }, new Layout.Options { Blank = true, Join = true }).Pages[0]);
         }
 
         [Fact]
@@ -122,12 +127,16 @@ namespace PdfToTxt.Tests
             Assert.True(Korean.Valid("먹었다"));
             Assert.False(Korean.Valid("책가"));       // 받침 뒤에 '가'는 안 맞는다
             Assert.False(Korean.Valid("학교 2"));
+            Assert.False(Korean.Valid("먹으셨"));     // 선어말 어미로 끝난 말은 낱말이 아니다
+            Assert.True(Korean.Valid("먹으셨다"));
 
             Assert.Equal(JoinKind.Join, Spacing.Decide("오늘은 학", "교에 갔다", true).Kind);
             Assert.Equal(JoinKind.Space, Spacing.Decide("학교에", "갔다", true).Kind);
             Assert.Equal(JoinKind.Join, Spacing.Decide("well-", "known", false).Kind);
             Assert.Equal(JoinKind.Space, Spacing.Decide("학", "교에", false).Kind);   // 단어 단위 문서는 띄운다
             Assert.Equal(JoinKind.Join, Spacing.Decide("값은 123", "456입니다", true).Kind);
+            Assert.Equal(JoinKind.Join, Spacing.Decide("길이 5", "m 정도", true).Kind);
+            Assert.Equal(JoinKind.Space, Spacing.Decide("in 2019", "many people", true).Kind);   // m으로 시작하는 영어 낱말은 단위가 아니다
 
             var amb = Spacing.Decide("그 사람", "이 먹었다", true);
             Assert.True(amb.Ambiguous);

@@ -66,6 +66,7 @@ namespace PdfToTxt.Tests
     {
         public readonly List<string> Ops = new List<string>();
         public readonly List<Bitmap> Images = new List<Bitmap>();
+        public int Rotate;   // 쪽의 /Rotate (시계 방향 도)
 
         /// <summary>(x, y)는 PDF 좌표(왼쪽 아래가 0). 라틴 글자는 Courier, 한글이 있으면 Type0 글꼴로 쓴다. extra는 Tj 앞에 넣을 연산(예: "1 1 1 rg").</summary>
         public PdfPage Text(double x, double y, double size, string s, string extra = "")
@@ -136,8 +137,8 @@ namespace PdfToTxt.Tests
                     xo.AppendFormat("/Im{0} {1} 0 R ", i + 1, AddStream(string.Format("/Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace /DeviceRGB /BitsPerComponent 8",
                         p.Images[i].Width, p.Images[i].Height), Rgb(p.Images[i])));
                 int content = AddStream("", Encoding.ASCII.GetBytes(string.Join("\n", p.Ops)));
-                kids.Add(Add(string.Format("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents {0} 0 R /Resources << /Font << /F1 {1} 0 R /F2 {2} 0 R >> /XObject << {3}>> >> >>",
-                    content, f1, f2, xo)));
+                kids.Add(Add(string.Format("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Rotate {4} /Contents {0} 0 R /Resources << /Font << /F1 {1} 0 R /F2 {2} 0 R >> /XObject << {3}>> >> >>",
+                    content, f1, f2, xo, p.Rotate)));
             }
             objs[1] = Encoding.ASCII.GetBytes("<< /Type /Pages /Count " + kids.Count + " /Kids [" + string.Join(" ", kids.Select(k => k + " 0 R")) + "] >>");
 
