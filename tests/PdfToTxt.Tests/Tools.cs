@@ -7,6 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
+// 시험은 하나씩 돈다: Mono 아래에서 여러 시험이 함께 프로그램을 띄우면 가끔 X 연결이나 어셈블리 읽기가 어긋난다.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PdfToTxt.Tests
 {
     /// <summary>빌드한 PdfToTxt.exe를 사용자가 하듯 mono로 돌린다. 자료 폴더와 HOME(Mono의 레지스트리)은 시험마다 따로.</summary>
