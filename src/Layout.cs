@@ -196,10 +196,9 @@ namespace PdfToTxt
                             if (IsWrapped(p[i], p[i + 1], st))
                                 pairs.Add((p[i].Text, p[i + 1].Text));
                 }
-            int cw; int _;
             // CharWrap must be settled from all wrapped pairs before the render pass, because
             // every Spacing.Decide call below reads it.
-            res.CharWrap = o.Join && Spacing.DetectCharWrap(pairs, out cw, out _);
+            res.CharWrap = o.Join && Spacing.DetectCharWrap(pairs, out _, out _);
             a.asking = o.Ask != null;
 
             for (int pi = 0; pi < pages.Count; pi++)

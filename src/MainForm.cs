@@ -623,19 +623,17 @@ namespace PdfToTxt
                 Job j;
                 while (inspectQ.TryDequeue(out j))
                 {
-                    Job one = j;
                     // PDFs are inspected one at a time, off the UI thread.
-                    PdfInfo info = await Task.Run(() => Extractor.Inspect(one.Path));
-                    one.Info = info;
+                    j.Info = await Task.Run(() => Extractor.Inspect(j.Path));
                     if (IsDisposed) return;
                     // Only a waiting job is marked failed. A job that is already running or
                     // finished keeps its state.
-                    if (one.Info.Error != null && one.State == JobState.Wait)
+                    if (j.Info.Error != null && j.State == JobState.Wait)
                     {
-                        one.State = JobState.Failed;
-                        one.Note = one.Info.Error;
+                        j.State = JobState.Failed;
+                        j.Note = j.Info.Error;
                     }
-                    UpdateItem(one);
+                    UpdateItem(j);
                     // Sets a flag instead of refreshing the totals. The 200 ms timer turns any
                     // number of results into at most one UpdateStatus per tick.
                     statusDirty = true;

@@ -139,7 +139,7 @@ namespace PdfToTxt
             var result = new List<TLine>();
             var boxes = Detect(rgb, w, h);
             // 세로 중심이 가까운 상자를 한 줄로 묶는다.
-            boxes.Sort((a, b) => ((a.Y1 + a.Y2)).CompareTo(b.Y1 + b.Y2));
+            boxes.Sort((a, b) => (a.Y1 + a.Y2).CompareTo(b.Y1 + b.Y2));
             var lines = new List<List<Box>>();
             float cy = 0, h0 = 0;
             foreach (var b in boxes)
@@ -192,20 +192,19 @@ namespace PdfToTxt
 
         private static string RecognizeBest(byte[] rgb, int w, int h, Box b, out float score)
         {
-            float[] pads = PadY;
             float ch = b.Y2 - b.Y1;
-            var res = new (string t, float sc)[pads.Length];
-            for (int i = 0; i < pads.Length; i++)
+            var res = new (string t, float sc)[PadY.Length];
+            for (int i = 0; i < PadY.Length; i++)
             {
                 var q = b;
                 // The padded box is clipped to the page height.
-                q.Y1 = Math.Max(0, b.Y1 - ch * pads[i]); q.Y2 = Math.Min(h, b.Y2 + ch * pads[i]);
+                q.Y1 = Math.Max(0, b.Y1 - ch * PadY[i]); q.Y2 = Math.Min(h, b.Y2 + ch * PadY[i]);
                 res[i].t = Recognize(rgb, w, h, q, out res[i].sc);
             }
             int Votes(int k) { int n = 0; foreach (var r in res) if (r.t == res[k].t) n++; return n; }
             // Start from the middle padding. Only a strictly higher vote count replaces it, so a
             // five-way tie keeps the 0.1 padding.
-            int best = pads.Length / 2;
+            int best = PadY.Length / 2;
             for (int i = 0; i < res.Length; i++) if (Votes(i) > Votes(best)) best = i;
             score = res[best].sc;               // 고른 글자열의 신뢰도
             return res[best].t;

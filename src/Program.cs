@@ -297,7 +297,6 @@ namespace PdfToTxt
                         f, pi.Pages, pi.ScanPages, pi.KindText, pi.Error));
                     continue;
                 }
-                var fn = f;
                 Func<AskItem, bool?> ask = askAnswer == null ? null
                     : (Func<AskItem, bool?>)(it =>
                     {
@@ -309,7 +308,7 @@ namespace PdfToTxt
                     });
                 // The async work runs on the thread pool, so its continuations never need this
                 // thread, which is blocked waiting.
-                var r = Task.Run(() => Extractor.ExtractAsync(fn, s, null, CancellationToken.None, ask)).GetAwaiter().GetResult();
+                var r = Task.Run(() => Extractor.ExtractAsync(f, s, null, CancellationToken.None, ask)).GetAwaiter().GetResult();
                 // When merging, no per-file output is written. A failed save turns the result into
                 // FAIL.
                 if (r.Ok && !s.Merge)

@@ -182,7 +182,7 @@ namespace PdfToTxt
                     return new JoinDecision(JoinKind.Space, "의존 명사");
 
             // [조사 모양] 받침 뒤에 은/을/이, 받침 없는 뒤에 는/를/가
-            if (bothHangul && Korean.ParticleAgrees(lastTok[lastTok.Length - 1], nextTok) == false)
+            if (Korean.ParticleAgrees(lastTok[lastTok.Length - 1], nextTok) == false)
                 return new JoinDecision(JoinKind.Space, "조사 모양이 안 맞음");
 
             bool mLast = Korean.IsCommonMono(lastTok), mNext = Korean.IsCommonMono(nextTok);

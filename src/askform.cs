@@ -106,7 +106,7 @@ namespace PdfToTxt
             Controls.Add(root);
             // Enter and the initial focus both go to the recommended choice, so a quick keypress
             // accepts it.
-            AcceptButton = it.DefaultJoin ? (IButtonControl)join : space;
+            AcceptButton = it.DefaultJoin ? join : space;
             Shown += (s, e) => { (it.DefaultJoin ? join : space).Focus(); };
         }
 
