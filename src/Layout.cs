@@ -115,28 +115,28 @@ namespace PdfToTxt
             // the margin has negative slack and always passes.
             return slack <= need + .5 * h;                 // 반 줄 높이 허용
         }
-        static Stats StatsFor(PageLines p, ref BuildState a) => p.Ocr ? a.stOcr : a.stText;
+        static Stats StatsFor(PageLines p, ref BuildState state) => p.Ocr ? state.stOcr : state.stText;
         /// <summary>
         /// BuildState is a struct, so it must be passed by ref. Turning asking off here has to last
         /// for every later boundary, including the cross-page pass.
         /// </summary>
-        static string Separator(string a, string b, int page, ref string left, ref BuildState c)
+        static string Separator(string a, string b, int page, ref string left, ref BuildState state)
         {
-            var j = Spacing.Decide(a, b, c.res.CharWrap);
+            var j = Spacing.Decide(a, b, state.res.CharWrap);
             bool join = j.Kind == JoinKind.Join;
             if (j.Ambiguous)
             {
-                c.res.Ambiguous++;
-                if (c.asking)
+                state.res.Ambiguous++;
+                if (state.asking)
                 {
-                    c.res.Asked++;
-                    var ans = c.o.Ask(new AskItem { Before = Tail(a), After = Head(b), DefaultJoin = join, File = c.o.File, Page = page });
+                    state.res.Asked++;
+                    var ans = state.o.Ask(new AskItem { Before = Tail(a), After = Head(b), DefaultJoin = join, File = state.o.File, Page = page });
                     // A null answer stops all further questions, and the rest of the build keeps
                     // the automatic decision.
-                    if (ans == null) c.asking = false; else join = ans.Value;
+                    if (ans == null) state.asking = false; else join = ans.Value;
                 }
             }
-            c.res.Joins++;
+            state.res.Joins++;
             // The trailing hyphen is cut only when joining and when the reason equals the exact
             // string Spacing.Decide reports. A different reason string keeps the hyphen.
             if (join && j.Why == "하이픈" && left.EndsWith("-")) left = left.Substring(0, left.Length - 1);
@@ -163,13 +163,13 @@ namespace PdfToTxt
             // Each kind of page is judged against its own spacing and margin. A boundary between
             // an OCR page and a text page is never joined.
             var stOcr = Measure(pages.Where(p => p.Ocr));
-            var a = new BuildState { o = o, res = res, stText = stText, stOcr = stOcr };
+            var state = new BuildState { o = o, res = res, stText = stText, stOcr = stOcr };
 
             // 단락 나누기: 줄 간격이 벌어진 곳이 경계
             var paras = new List<List<List<TLine>>>();
             foreach (var pg in pages)
             {
-                var st = StatsFor(pg, ref a);
+                var st = StatsFor(pg, ref state);
                 var list = new List<List<TLine>>();
                 List<TLine> cur = null;
                 TLine prev = null;
@@ -190,7 +190,7 @@ namespace PdfToTxt
             if (o.Join)
                 for (int pi = 0; pi < pages.Count; pi++)
                 {
-                    var st = StatsFor(pages[pi], ref a);
+                    var st = StatsFor(pages[pi], ref state);
                     foreach (var p in paras[pi])
                         for (int i = 0; i + 1 < p.Count; i++)
                             if (IsWrapped(p[i], p[i + 1], st))
@@ -199,12 +199,12 @@ namespace PdfToTxt
             // CharWrap must be settled from all wrapped pairs before the render pass, because
             // every Spacing.Decide call below reads it.
             res.CharWrap = o.Join && Spacing.DetectCharWrap(pairs, out _, out _);
-            a.asking = o.Ask != null;
+            state.asking = o.Ask != null;
 
             for (int pi = 0; pi < pages.Count; pi++)
             {
                 var sb = new StringBuilder();
-                var st = StatsFor(pages[pi], ref a);
+                var st = StatsFor(pages[pi], ref state);
                 for (int k = 0; k < paras[pi].Count; k++)
                 {
                     var p = paras[pi][k];
@@ -216,7 +216,7 @@ namespace PdfToTxt
                     {
                         if (IsWrapped(p[i - 1], p[i], st))
                         {
-                            var sep = Separator(p[i - 1].Text, p[i].Text, pi + 1, ref cur, ref a);
+                            var sep = Separator(p[i - 1].Text, p[i].Text, pi + 1, ref cur, ref state);
                             cur = cur + sep + p[i].Text.TrimStart();
                         }
                         else { sb.Append(cur).Append("\r\n"); cur = p[i].Text; }
@@ -236,7 +236,7 @@ namespace PdfToTxt
                     var last = pages[pi].Lines.LastOrDefault();
                     var first = pages[pi + 1].Lines.FirstOrDefault();
                     if (last == null || first == null || pages[pi].Ocr != pages[pi + 1].Ocr) continue;
-                    var st = StatsFor(pages[pi], ref a);
+                    var st = StatsFor(pages[pi], ref state);
                     if (!IsWrapped(last, first, st)) continue;
                     // Skip(1) keeps the first line out of its own comparison. With no other
                     // positioned line, the indent test is skipped.
@@ -251,7 +251,7 @@ namespace PdfToTxt
                     var left = pages[pi].Lines.LastOrDefault();
                     var right = pages[pi + 1].Lines.FirstOrDefault();
                     if (left == null || right == null || pages[pi].Ocr != pages[pi + 1].Ocr) continue;
-                    var st = StatsFor(pages[pi], ref a);
+                    var st = StatsFor(pages[pi], ref state);
                     if (!IsWrapped(left, right, st)) continue;
                     // 다음 쪽 첫 줄이 나머지 줄보다 들여쓰여 있으면 문단 시작으로 보고 잇지 않는다.
                     var minLeft = pages[pi + 1].Lines.Skip(1).Where(l => l.HasPos).Select(l => l.Left).ToList();
@@ -259,7 +259,7 @@ namespace PdfToTxt
                     var tail = res.Pages[pi];
                     // The hyphen cut edits the stored page text, which ends with this last line.
                     // This pass runs after all in-page joins, so its questions come last.
-                    var sep = Separator(left.Text, right.Text, pi + 1, ref tail, ref a);
+                    var sep = Separator(left.Text, right.Text, pi + 1, ref tail, ref state);
                     res.Pages[pi] = tail;
                     res.JoinNext[pi] = sep;
                 }

@@ -271,18 +271,16 @@ namespace PdfToTxt
                 while (stack.Count > 0)
                 {
                     int k = stack.Pop();
-                    // In this loop x holds the row and y the column of cell k, so minx/maxx track
-                    // columns and miny/maxy track rows.
-                    int x = k / ow, y = k % ow;
+                    int row = k / ow, col = k % ow;
                     sum += prob[k]; n++;
-                    if (y < minx) minx = y;
-                    if (y > maxx) maxx = y;
-                    if (x < miny) miny = x;
-                    if (x > maxy) maxy = x;
-                    if (y > 0) Push(k - 1);
-                    if (y < ow - 1) Push(k + 1);
-                    if (x > 0) Push(k - ow);
-                    if (x < oh - 1) Push(k + ow);
+                    if (col < minx) minx = col;
+                    if (col > maxx) maxx = col;
+                    if (row < miny) miny = row;
+                    if (row > maxy) maxy = row;
+                    if (col > 0) Push(k - 1);
+                    if (col < ow - 1) Push(k + 1);
+                    if (row > 0) Push(k - ow);
+                    if (row < oh - 1) Push(k + ow);
                 }
                 int bwid = maxx - minx + 1, bhei = maxy - miny + 1;
                 // Regions with a short side under 3 cells or a mean value under 0.5 are dropped.

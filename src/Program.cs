@@ -219,10 +219,10 @@ namespace PdfToTxt
                 if (p <= 0 && a == "ocrinfo")
                 {
                     // The time spent reading Ocr.UsePaddle is reported as paddleload.
-                    var t0 = DateTime.Now; bool pp = Ocr.UsePaddle;
-                    double pd = (DateTime.Now - t0).TotalSeconds;
+                    var t0 = DateTime.Now; bool paddle = Ocr.UsePaddle;
+                    double paddleLoad = (DateTime.Now - t0).TotalSeconds;
                     argv.Add(string.Format("::ocr korean={0} available={1} current={2} langs={3} maxside={4} paddle={5} paddleload={6:0.0}s paddleerr={7}",
-                        Ocr.HasKorean, Ocr.Available, Ocr.Current, Ocr.Languages, Ocr.MaxSide, pp, pd, Ocr.PaddleError));
+                        Ocr.HasKorean, Ocr.Available, Ocr.Current, Ocr.Languages, Ocr.MaxSide, paddle, paddleLoad, Ocr.PaddleError));
                     continue;
                 }
                 switch (k)
