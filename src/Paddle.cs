@@ -219,7 +219,7 @@ namespace PdfToTxt
             // Matches a clock such as "9:41" or "12:05" that is not part of a longer run of
             // digits.
             if (!System.Text.RegularExpressions.Regex.IsMatch(t, @"(^|[^0-9])[0-2]?[0-9]:[0-5][0-9]([^0-9]|$)")) return false;
-            foreach (char ch in t) if (ch >= '\uAC00' && ch <= '\uD7A3') return false;   // 한글이 있으면 본문이다
+            foreach (char ch in t) if (Korean.IsSyllable(ch)) return false;   // 한글이 있으면 본문이다
             return true;
         }
 
