@@ -1020,8 +1020,7 @@ namespace PdfToTxt
                 g.Enabled = !on;
             btnAdd.Enabled = btnClear.Enabled = btnReg.Enabled = btnStart.Enabled = !on;
             // The unregister buttons also depend on whether an entry currently exists.
-            btnUnreg.Enabled = !on && (AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered);
-            btnStartUn.Enabled = !on && StartMenu.IsRegistered;
+            RefreshMenuState();
             chkNotepad.Enabled = !on;
             txtRange.Enabled = !on && rbPages[1].Checked;
             txtDir.Enabled = btnBrowse.Enabled = !on && rbSave[1].Checked;
